@@ -143,7 +143,7 @@ public sealed class FrameFoveation : MelonMod {
                 // The info pointer's first field is the native function address; that address is
                 // what gets detoured.
                 nint info = (nint)infoField.GetValue(null)!;
-                if (info == 0 || Marshal.ReadIntPtr(info) == 0)
+                if (info == 0 || (nint)Marshal.ReadIntPtr(info) == 0)
                     throw new InvalidOperationException(
                         "Missing native VRS method.");
                 detour = new NativeHook<AddPasses>(

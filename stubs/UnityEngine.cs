@@ -1,0 +1,185 @@
+// Stand-in for Unity's engine (UnityEngine, UnityEngine.Rendering) as the game's Il2Cpp build
+// exposes it: the math is real, the GPU is plain memory.
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine {
+    public struct Vector2 {
+        public float x, y;
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+    }
+
+    public record struct Vector2Int(int x, int y);
+
+    public struct Vector3 {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+    }
+
+    public struct Vector4 {
+        public float x, y, z, w;
+        public Vector4(float x, float y, float z, float w) {
+            this.x = x; this.y = y; this.z = z; this.w = w;
+        }
+        public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
+    }
+
+    // Column-major, as Unity's: mRC is row R, column C.
+    public struct Matrix4x4 {
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+
+        public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3) {
+            m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w;
+            m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
+            m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w;
+            m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
+        }
+
+        public static Matrix4x4 identity => new(
+            new(1, 0, 0, 0), new(0, 1, 0, 0), new(0, 0, 1, 0), new(0, 0, 0, 1));
+
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new(
+            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) {
+            var r = this * new Vector4(p.x, p.y, p.z, 1);
+            return new(r.x, r.y, r.z);
+        }
+
+        public Vector3 MultiplyVector(Vector3 d) {
+            var r = this * new Vector4(d.x, d.y, d.z, 0);
+            return new(r.x, r.y, r.z);
+        }
+    }
+
+    public static class Mathf {
+        public static float Clamp01(float value) => value < 0 ? 0 : value > 1 ? 1 : value;
+    }
+
+    public struct Color {
+        public float r, g, b, a;
+        public Color(float r, float g, float b, float a = 1) {
+            this.r = r; this.g = g; this.b = b; this.a = a;
+        }
+        public static Color white => new(1, 1, 1);
+        public static Color cyan => new(0, 1, 1);
+    }
+
+    // True while alive; == compares native pointers, and a destroyed object equals null.
+    public class Object : Il2CppSystem.Object {
+        private static readonly List<Object> Created = [];
+
+        public Object() => Created.Add(this);
+
+        public Object(nint pointer) : base(pointer) { }
+
+        public static implicit operator bool(Object? o) => o is not null && o.Alive;
+
+        public static bool operator ==(Object? a, Object? b) =>
+            (bool)a ? (bool)b && a!.Pointer == b!.Pointer : !(bool)b;
+
+        public static bool operator !=(Object? a, Object? b) => !(a == b);
+
+        public override bool Equals(object? other) => base.Equals(other);
+
+        public override int GetHashCode() => base.GetHashCode();
+
+        public static void Destroy(Object o) {
+            o.Free();
+            Created.Remove(o);
+        }
+
+        internal static T[] FindAll<T>() => Created.OfType<T>().ToArray();
+    }
+
+    public static class Resources {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindAll<T>();
+    }
+
+    public class Transform : Object {
+        public Transform() => localToWorldMatrix = Matrix4x4.identity;
+        public Matrix4x4 localToWorldMatrix { get => Get<Matrix4x4>(); set => Set(value); }
+        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+        public Vector3 TransformDirection(Vector3 d) => localToWorldMatrix.MultiplyVector(d);
+    }
+
+    public class Camera : Object {
+        public Camera() => transform = new Transform();
+        public Camera(nint pointer) : base(pointer) { }
+        public Transform transform { get => Get<Transform>(); set => Set(value); }
+        public bool stereoEnabled { get => Get<bool>(); set => Set(value); }
+    }
+
+    public static class SystemInfo {
+        public static int graphicsDeviceVendorID { get; set; }
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } =
+            Rendering.GraphicsDeviceType.Vulkan;
+    }
+
+    public static class Shader {
+        internal static readonly Dictionary<int, Vector4> Globals = [];
+        public static Vector4 GetGlobalVector(int id) => Globals.GetValueOrDefault(id);
+    }
+
+    public enum TextureFormat { R8 }
+
+    // A texture's memory on the GPU, one byte a texel and one array per element (slice).
+    public class Texture : Object {
+        private readonly byte[][] elements;
+        public int width { get; }
+        public int height { get; }
+
+        protected Texture(int width, int height, int count) {
+            this.width = width;
+            this.height = height;
+            elements = Enumerable.Range(0, count).Select(_ => new byte[width * height]).ToArray();
+        }
+
+        internal byte[] Element(int index) => elements[index];
+    }
+
+    public sealed class RenderTexture : Texture {
+        public RenderTexture(int width, int height, int volumeDepth)
+            : base(width, height, volumeDepth) => this.volumeDepth = volumeDepth;
+        public int volumeDepth { get; }
+    }
+
+    // Its CPU and GPU copies are one here, so Apply has nothing to upload.
+    public sealed class Texture2D : Texture {
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+            : base(width, height, 1) { }
+
+        public void LoadRawTextureData(byte[] data) => data.CopyTo(Element(0), 0);
+
+        public void Apply() { }
+
+        public byte[] GetRawTextureData() => (byte[])Element(0).Clone();
+    }
+
+    public static class Graphics {
+        public static void CopyTexture(Texture src, int srcElement, Texture dst, int dstElement) {
+            if (src.width != dst.width || src.height != dst.height)
+                throw new ArgumentException("CopyTexture needs textures of one size.");
+            src.Element(srcElement).CopyTo(dst.Element(dstElement), 0);
+        }
+    }
+}
+
+namespace UnityEngine.Rendering {
+    public enum GraphicsDeviceType { Direct3D11 = 2, Direct3D12 = 18, Vulkan = 21 }
+
+    public struct ScriptableRenderContext { }
+
+    public class CommandBuffer {
+        // Stores the global at once, as if the buffer ran; the mod patches this method.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetGlobalVector(int nameID, Vector4 value) => Shader.Globals[nameID] = value;
+    }
+
+    public static class RenderPipelineManager {
+        public static Il2CppSystem.Action<ScriptableRenderContext, Camera>? beginCameraRendering;
+        public static Il2CppSystem.Action<ScriptableRenderContext, Camera>? endCameraRendering;
+    }
+}
