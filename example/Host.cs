@@ -1,10 +1,8 @@
-using System.Reflection;
 using BoneLib.BoneMenu;
 using HarmonyLib;
 using Il2CppSLZ.Bonelab.SaveData;
 using Il2CppSLZ.Graphics2.VRS;
 using Il2CppSLZ.Marrow.SaveData;
-using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
@@ -59,10 +57,7 @@ public sealed class Host : IDisposable {
     }
 
     public void Load() {
-        var assembly = typeof(FrameFoveation).Assembly;
-        MelonLogger.Msg($"Loading {assembly.GetCustomAttribute<MelonInfoAttribute>()} " +
-                        $"for {assembly.GetCustomAttribute<MelonGameAttribute>()}");
-        harmony.PatchAll(assembly);
+        harmony.PatchAll(typeof(FrameFoveation).Assembly);
         Mod.OnInitializeMelon();
         Page.Root = new Page("BoneMenu", Color.white);
         Mod.OnSceneWasInitialized(0, "Hub");

@@ -39,7 +39,8 @@ while (Console.ReadLine() is { } line) {
             host.Mod.OnSceneWasInitialized(1, "Scene");
             break;
         case "pass":
-            Console.WriteLine($"Eye centers: {Shader.GetGlobalVector(VRSRenderFeature.EyeCenterProp)}");
+            var centers = Shader.GetGlobalVector(VRSRenderFeature.EyeCenterProp);
+            Console.WriteLine($"Eye centers: L {centers.x:F3},{centers.y:F3}  R {centers.z:F3},{centers.w:F3}");
             Console.WriteLine($"Fake mask:   {host.Feature.fakeMaskPass.radii}");
             Console.WriteLine($"Feature now: {host.Feature.radii}");
             if (nvidia) ShowMaps();

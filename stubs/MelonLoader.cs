@@ -1,26 +1,22 @@
 // Stand-in for MelonLoader, the mod's host: the mod base class, logging to the console,
 // preferences kept in UserData/MelonPreferences.cfg, and native hooks.
 using System.Globalization;
-using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace MelonLoader {
     [AttributeUsage(AttributeTargets.Assembly)]
-    public sealed class MelonInfoAttribute(
-        Type type, string name, string version, string author, string? downloadLink) : Attribute {
-        public string Name => name;
-        public override string ToString() => $"{name} {version} by {author} ({type.Name}, {downloadLink})";
+    public sealed class MelonInfoAttribute : Attribute {
+        public MelonInfoAttribute(
+            Type type, string name, string version, string author, string? downloadLink) { }
     }
 
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class MelonGameAttribute(string developer, string name) : Attribute {
-        public override string ToString() => $"{developer} - {name}";
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class MelonGameAttribute : Attribute {
+        public MelonGameAttribute(string developer, string name) { }
     }
 
     public abstract class MelonMod {
-        protected MelonMod() => LoggerInstance = new(
-            GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>()?.Name ?? GetType().Name);
-        public MelonLogger.Instance LoggerInstance { get; }
+        public MelonLogger.Instance LoggerInstance => new(GetType().Name);
         public virtual void OnInitializeMelon() { }
         public virtual void OnDeinitializeMelon() { }
         public virtual void OnUpdate() { }

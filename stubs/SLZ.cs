@@ -4,15 +4,10 @@
 using UnityEngine;
 
 namespace Il2CppSLZ.Graphics2.VRS {
-    public struct VRSRadii {
+    public record struct VRSRadii {
         public float RDMInnerRadius, RDMOuterRadius;
         public float VRSInnerElipseMajorRadius, VRSInnerElipseMinorRadius;
         public float VRSOuterElipseMajorRadius, VRSOuterElipseMinorRadius;
-
-        public override string ToString() =>
-            $"RDM {RDMInnerRadius:F3}..{RDMOuterRadius:F3}  VRS ellipses " +
-            $"{VRSInnerElipseMajorRadius:F3}x{VRSInnerElipseMinorRadius:F3}.." +
-            $"{VRSOuterElipseMajorRadius:F3}x{VRSOuterElipseMinorRadius:F3}";
     }
 
     public class CameraVRSOverride : UnityEngine.Object {

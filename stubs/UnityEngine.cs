@@ -3,45 +3,24 @@
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine {
-    public struct Vector2 {
-        public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
-    }
+    public record struct Vector2(float x, float y);
 
     public record struct Vector2Int(int x, int y);
 
-    public struct Vector3 {
-        public float x, y, z;
-        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    }
+    public record struct Vector3(float x, float y, float z);
 
-    public struct Vector4 {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) {
-            this.x = x; this.y = y; this.z = z; this.w = w;
-        }
-        public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";
-    }
+    public record struct Vector4(float x, float y, float z, float w);
 
-    // Column-major, as Unity's: mRC is row R, column C.
-    public struct Matrix4x4 {
-        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-
-        public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3) {
-            m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w;
-            m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
-            m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w;
-            m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
-        }
-
+    // Four columns, as Unity's.
+    public readonly record struct Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3) {
         public static Matrix4x4 identity => new(
             new(1, 0, 0, 0), new(0, 1, 0, 0), new(0, 0, 1, 0), new(0, 0, 0, 1));
 
         public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+            m.c0.x * v.x + m.c1.x * v.y + m.c2.x * v.z + m.c3.x * v.w,
+            m.c0.y * v.x + m.c1.y * v.y + m.c2.y * v.z + m.c3.y * v.w,
+            m.c0.z * v.x + m.c1.z * v.y + m.c2.z * v.z + m.c3.z * v.w,
+            m.c0.w * v.x + m.c1.w * v.y + m.c2.w * v.z + m.c3.w * v.w);
 
         public Vector3 MultiplyPoint3x4(Vector3 p) {
             var r = this * new Vector4(p.x, p.y, p.z, 1);
@@ -58,11 +37,7 @@ namespace UnityEngine {
         public static float Clamp01(float value) => value < 0 ? 0 : value > 1 ? 1 : value;
     }
 
-    public struct Color {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1) {
-            this.r = r; this.g = g; this.b = b; this.a = a;
-        }
+    public record struct Color(float r, float g, float b) {
         public static Color white => new(1, 1, 1);
         public static Color cyan => new(0, 1, 1);
     }

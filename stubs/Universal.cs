@@ -57,10 +57,14 @@ namespace UnityEngine.Rendering.Universal {
         public bool regenSRR = true;
     }
 
-    public sealed class VRSSetGlobalsPass : ScriptableRenderPass {
+    public class VRSSetGlobalsPass : ScriptableRenderPass {
         public Vector4 eyeCoords;
-        public override void Execute(ScriptableRenderContext context) =>
+
+        // The game takes its own centers, the middle of each view, again at every execution.
+        public override void Execute(ScriptableRenderContext context) {
+            eyeCoords = new Vector4(0.5f, 0.5f, 0.5f, 0.5f);
             new CommandBuffer().SetGlobalVector(VRSRenderFeature.EyeCenterProp, eyeCoords);
+        }
     }
 
     public sealed class VRSFakeMaskPass : ScriptableRenderPass {
@@ -128,7 +132,6 @@ namespace UnityEngine.Rendering.Universal {
             var settings = PerCameraOverride?.GetVRSSettings(camera);
             VRSRadii radii = settings is not null && settings.hasOverride && settings.overrideSettings
                 ? settings.overrideSettings!.radii : feature.radii;
-            feature.setGlobalsPass.eyeCoords = new Vector4(0.5f, 0.5f, 0.5f, 0.5f);
             if (GraphicsManager.graphicsSettings?.FoveatedRenderingModeSetting ==
                 FoveatedRenderingMode.RadialDensityMask) {
                 feature.fakeMaskPass.radii = radii;
