@@ -170,9 +170,11 @@ public sealed class FrameFoveationTests {
 
     [Fact]
     public void MultiPassTakesThePassOwnEye() {
-        using var host = Start(vrc: false, multipass: true);
-        Follow(host, 0.3f, 0.1f, 1, frames: 3);
-        AssertCenters(0.612f, 0.542f, 0.612f, 0.542f);
+        // Each eye's own axis: the last pass is the right eye's.
+        using var host = Start(multipass: true);
+        Vrc(0.2f, -0.1f, 0.1f);
+        host.Frames(1);
+        AssertCenters(0.542f, 0.458f, 0.542f, 0.458f);
     }
 
     [Fact]
@@ -246,6 +248,7 @@ public sealed class FrameFoveationTests {
         Assert.Equal(new(4, 4), Rate(1, 0, 0));
         Refresh(host);
         Assert.Equal(new(2, 2), Rate(0, 54, 32));
+        Assert.Equal("Tiles: no recent tile centers", PeripheralMap.HardwareCenters(Environment.TickCount64));
         Press("Peripheral quality");
     }
 
@@ -263,11 +266,12 @@ public sealed class FrameFoveationTests {
         var centers = new Vector4(0.5f, 0.5f, 0.5f, 0.5f);
         Vector2Int Rate(int x) => host.Resource.LUTTable[host.Map(0)[32 * Host.Tiles + x]];
         PeripheralMap.Prepare(host.Resource, centers, 0);
-        // Tile 44 lies 0.195 from the centre: in the 0.16..0.22 ring, until shortening removes it.
-        Assert.Equal(new Vector2Int[] { new(1, 1), new(2, 2), new(4, 4) }, new[] { Rate(32), Rate(44), Rate(0) });
+        // Tile 42 lies 0.164 from the centre: just outside the 0.16 window, in the ring to 0.22
+        // until shortening removes it.
+        Assert.Equal(new Vector2Int[] { new(1, 1), new(2, 2), new(4, 4) }, new[] { Rate(32), Rate(42), Rate(0) });
         Assert.StartsWith("Tile map: 4x4", PeripheralMap.Status);
         PeripheralMap.Prepare(host.Resource, centers, 100);
-        Assert.Equal(new(4, 4), Rate(44));
+        Assert.Equal(new(4, 4), Rate(42));
         host.Resource.maxShadingRate = 3;
         PeripheralMap.Prepare(host.Resource, centers, 0);
         Assert.Equal(new(2, 2), Rate(0));
@@ -328,6 +332,7 @@ public sealed class FrameFoveationTests {
         Assert.Contains("Shader L 0.64,0.54  R 0.61,0.54", Lines());
         Assert.Single(Regex.Matches(log.ToString(), "Received Steam Link gaze on port 9015"));
         Assert.Contains("] Renderer: gaze applied to RDM", log.ToString());
+        Assert.Contains("] Peripheral shading: radial density mask", log.ToString());
     }
 
     [Fact]
