@@ -89,8 +89,7 @@ namespace UnityEngine {
 
     public static class SystemInfo {
         public static int graphicsDeviceVendorID { get; set; }
-        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } =
-            Rendering.GraphicsDeviceType.Vulkan;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; }
     }
 
     public static class Shader {
@@ -143,7 +142,7 @@ namespace UnityEngine {
 }
 
 namespace UnityEngine.Rendering {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Direct3D12 = 18, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null, Direct3D11 }
 
     public struct ScriptableRenderContext { }
 
