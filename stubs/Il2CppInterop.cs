@@ -18,8 +18,8 @@ namespace Il2CppInterop.Runtime {
             var field = klass > 0 && klass <= Classes.Count
                 ? Classes[(int)klass - 1].GetField(name) : null;
             if (field is null) return 0;
-            Fields.Add(field);
-            return Fields.Count;
+            if (!Fields.Contains(field)) Fields.Add(field);
+            return Fields.IndexOf(field) + 1;
         }
 
         // Offsets count from the start of the boxed object, after its two-pointer header.
