@@ -282,7 +282,7 @@ public sealed class FrameFoveation : MelonMod {
                 bool prepared = UpdateSurface(main, gaze, hasGaze);
                 // When both passes share one shading-rate view, it is prepared only once.
                 if (reentry is not null && (main is null ||
-                    (nint)reentry.SRRViewPtr != main.SRRViewPtr)) {
+                    reentry.SRRViewPtr != main.SRRViewPtr)) {
                     prepared |= UpdateSurface(reentry, gaze, hasGaze);
                 }
                 if (!prepared) return;
@@ -319,7 +319,7 @@ public sealed class FrameFoveation : MelonMod {
             float inner = PeripheralMap.WindowPercent / 200f;
             // With no quality chosen, the game's own transition width is kept; otherwise
             // Performance uses 0.06 and Balanced 0.12.
-            float original = PeripheralMap.Requested == default(PeripheralRate)
+            float original = PeripheralMap.Requested == PeripheralRate.Preset
                 ? Math.Max(0.001f, radii.RDMOuterRadius - radii.RDMInnerRadius)
                 : PeripheralMap.Requested == PeripheralRate.Performance
                     ? 0.06f
@@ -329,8 +329,7 @@ public sealed class FrameFoveation : MelonMod {
             // outer radius always stays at least 0.001 beyond the inner one.
             radii.RDMOuterRadius = Math.Max(
                 inner + 0.001f,
-                inner + original * (1 - FrameFoveation
-                    .peripheralReduction / 100f));
+                inner + original * (1 - peripheralReduction / 100f));
             return radii;
         }
 
@@ -629,7 +628,7 @@ public sealed class FrameFoveation : MelonMod {
             any = receivedAny;
             fresh = any && now - received <= SampleLifetime;
         }
-        if (!reportedInput & any) {
+        if (!reportedInput && any) {
             LoggerInstance.Msg(useVrc
                 ? "Received VRCFT eye parameters on port 9000."
                 : "Received Steam Link gaze on port 9015.");
@@ -682,7 +681,7 @@ public sealed class FrameFoveation : MelonMod {
             : !fresh ? "Waiting for eye tracking"
             : rdm
                 ? now - lastRdm <= 500
-                    ? $"On: following your eyes"
+                    ? "On: following your eyes"
                     : "Waiting for radial density mask"
             : map.StartsWith("Tile map: 2x2") || map.StartsWith("Tile map: 4x4")
                 ? "On: following your eyes"
