@@ -102,14 +102,14 @@ public sealed class FrameFoveation : MelonMod {
         /// Kept in a static field so the delegate behind the native function pointer is never
         /// garbage collected while the hook is attached.
         /// </summary>
-        private static readonly AddPasses Callback = AfterSetup;
+        private static readonly AddPasses Callback = AddRenderPasses;
         private static NativeHook<AddPasses> detour;
         private static int cameraOffset, xrOffset;
         internal static bool Failed;
         // Whether the last prepared surface carried gaze.
         private static bool modifiedTexture;
         private static long retrySetupAt;
-        private static int ValueField<T>(string field) {
+        private static int ValueFieldOffset<T>(string field) {
             RuntimeHelpers.RunClassConstructor(typeof(T).TypeHandle);
             nint native = IL2CPP.il2cpp_class_get_field_from_name(
                 Il2CppClassPointerStore<T>.NativeClassPtr, field);
@@ -127,11 +127,11 @@ public sealed class FrameFoveation : MelonMod {
 
         internal static void Install() {
             try {
-                int r = ValueField<RenderingData>("cameraData");
+                int cameraData = ValueFieldOffset<RenderingData>("cameraData");
                 // The hook receives RenderingData by reference, so the camera and XR fields are
                 // found by adding the nested CameraData offsets to the cameraData offset.
-                cameraOffset = r + ValueField<CameraData>("camera");
-                xrOffset = r + ValueField<CameraData>("xr");
+                cameraOffset = cameraData + ValueFieldOffset<CameraData>("camera");
+                xrOffset = cameraData + ValueFieldOffset<CameraData>("xr");
                 Type feature = typeof(VRSRenderFeature);
                 RuntimeHelpers.RunClassConstructor(feature.TypeHandle);
                 FieldInfo infoField = feature.GetField(
@@ -169,7 +169,7 @@ public sealed class FrameFoveation : MelonMod {
             if (detour?.IsHooked == true) detour.Detach();
         }
 
-        private static void AfterSetup(
+        private static void AddRenderPasses(
             nint instance, nint renderer, nint data, nint method) {
             VRSRenderFeature? restoreFeature = null;
             CameraVRSOverride? restoreOverride = null;
