@@ -22,6 +22,8 @@ internal static class PeripheralMap {
     /// </summary>
     private static readonly Dictionary<nint, (Vector4 Centers, long Time)> written = [];
     private static Texture2D? upload;
+    // Kept with the upload texture, so a frame's map allocates nothing.
+    private static byte[] tiles = [];
 
     internal static void Reset(PeripheralRate? quality) {
         if (quality.HasValue) Requested = quality.Value;
@@ -58,8 +60,8 @@ internal static class PeripheralMap {
         if (!upload || upload!.width != width || upload.height != height) {
             if (upload) UnityEngine.Object.Destroy(upload!);
             upload = new Texture2D(width, height, TextureFormat.R8, false);
+            tiles = new byte[width * height];
         }
-        var tiles = new byte[width * height];
         for (int slice = 0; slice < texture.volumeDepth; slice++) {
             // Slice 0 is the left eye and takes the left center; slice 1 the right.
             Vector2 center = slice == 0 ? new(gaze.x, gaze.y) : new(gaze.z, gaze.w);
